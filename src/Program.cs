@@ -3,6 +3,8 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace CortexUpdate
 {
 	static class Program
