@@ -52,7 +52,7 @@ namespace CortexUpdate
 
 		public HotKey()
 		{
-			CreateHandle(new CreateParams());
+			CreateHandle(new CreateParams { Caption = "" });
 
 			Application.ApplicationExit += new EventHandler(Application_ApplicationExit);
 
@@ -70,7 +70,7 @@ namespace CortexUpdate
 
 		void Application_ApplicationExit(object sender, EventArgs e)
 		{
-			DestroyHandle();
+			try { DestroyHandle(); } catch { }
 		}
 
 		public delegate void HotkeyDelegate(int id);
