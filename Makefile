@@ -10,4 +10,4 @@ test: all
 	xvfb-run -a dotnet test tests
 
 start: all
-	cd bin && xvfb-run -n 99 mono CortexUpdate.exe
+	cd bin && xvfb-run -n 99 -f .Xauthority mono CortexUpdate.exe
