@@ -29,7 +29,7 @@ namespace CortexUpdate.Tests
 				updater.WaitForLog("PlayerController started with windowFocusIntervalMillis: 30000, hideCursorIntervalMillis: 40000, checkPlayerIntervalMillis: 1000, " +
 					"disableWindowFocus: True, disableWindowAlwaysOnTop: True, windowPosition: 10,20 - 300x200.");
 				updater.WaitForLog("Resetting check player timer.");
-				File.WriteAllLines(Path.Combine(updater.Process.StartInfo.EnvironmentVariables["XDG_CONFIG_HOME"], "Cortex", "Player", "flags"), new[] { "--check-player-seconds=2" });
+				File.WriteAllLines(updater.FlagsFile, new[] { "--check-player-seconds=2" });
 				updater.WaitForLog("Resetting check player timer.", 2);
 			}
 		}

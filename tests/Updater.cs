@@ -16,15 +16,16 @@ namespace CortexUpdate.Tests
 		public static readonly string UpdateJson = Path.Combine(Bin, "Cortex", "Player", "update.json");
 		readonly string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 		readonly StringBuilder desktop = new StringBuilder();
+		public readonly string FlagsFile;
 		public readonly Process Process;
 
 		/// <param name="flags">the flags file's lines, or null for no flags file</param>
 		public Updater(params string[] flags)
 		{
-			string flagsFile = Path.Combine(config, "Cortex", "Player", "flags");
-			Directory.CreateDirectory(Path.GetDirectoryName(flagsFile));
+			FlagsFile = Path.Combine(config, "Cortex", "Player", "flags");
+			Directory.CreateDirectory(Path.GetDirectoryName(FlagsFile));
 			if (flags != null)
-				File.WriteAllLines(flagsFile, flags);
+				File.WriteAllLines(FlagsFile, flags);
 			File.Delete(Path.Combine(Bin, "CortexUpdate.log"));
 			var start = new ProcessStartInfo("mono", "CortexUpdate.exe") { WorkingDirectory = Bin, UseShellExecute = false, RedirectStandardError = true };
 			start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
