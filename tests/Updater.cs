@@ -13,6 +13,7 @@ namespace CortexUpdate.Tests
 	sealed class Updater : IDisposable
 	{
 		public static readonly string Bin = FindBin(AppDomain.CurrentDomain.BaseDirectory);
+		static readonly string LogFile = Path.Combine(Bin, "CortexUpdate.log");
 		public static readonly string UpdateJson = Path.Combine(Bin, "Cortex", "Player", "update.json");
 		readonly string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 		readonly StringBuilder desktop = new StringBuilder();
@@ -26,7 +27,7 @@ namespace CortexUpdate.Tests
 			Directory.CreateDirectory(Path.GetDirectoryName(FlagsFile));
 			if (flags != null)
 				File.WriteAllLines(FlagsFile, flags);
-			File.Delete(Path.Combine(Bin, "CortexUpdate.log"));
+			File.Delete(LogFile);
 			var start = new ProcessStartInfo("mono", "CortexUpdate.exe") { WorkingDirectory = Bin, UseShellExecute = false, RedirectStandardError = true };
 			start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
 			Process = new Process { StartInfo = start };
@@ -40,14 +41,14 @@ namespace CortexUpdate.Tests
 			return File.Exists(Path.Combine(dir, "CortexUpdate.csproj")) ? Path.Combine(dir, "bin") : FindBin(Path.GetDirectoryName(dir.TrimEnd('/')));
 		}
 
-		/// <summary>What the updater logged: its JSON lines' messages.</summary>
+		/// <summary>What the updater logged: its JSON lines, with JSON's escaped slashes plain.</summary>
 		public string Log
 		{
 			get
 			{
 				try
 				{
-					using (var stream = new FileStream(Path.Combine(Bin, "CortexUpdate.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+					using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
 						return new StreamReader(stream).ReadToEnd().Replace("\\/", "/");
 				}
 				catch (IOException) { return ""; }
