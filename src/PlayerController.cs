@@ -379,9 +379,18 @@ namespace CortexUpdate
 							UseShellExecute = true,
 						}
 				};
-				bool res = process.Start();
-				process.WaitForExit();
-				return res;
+				// no check may respawn the player while the installer runs
+				checkPlayerTimer.Stop();
+				try
+				{
+					bool res = process.Start();
+					process.WaitForExit();
+					return res;
+				}
+				finally
+				{
+					checkPlayerTimer.Start();
+				}
 			}
 			else
 			{

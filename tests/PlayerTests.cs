@@ -67,6 +67,8 @@ namespace CortexUpdate.Tests
 			using (var updater = Update("x64", "SHA", "other", "SHA", out string installed))
 			{
 				Assert.True(updater.Log.Contains("Player update result: True"), updater.Log);
+				string install = After(updater.Log, "Player returned data");
+				Assert.DoesNotContain("Restarting the player", install.Substring(0, install.IndexOf("Player update result: True"))); // not while the installer runs
 				Assert.Equal("/S\n", File.ReadAllText(installed));
 				updater.WaitFor(() => After(updater.Log, "Player update result: True").Contains("CortexPlayer run status: False"), "the player killed");
 			}
@@ -94,13 +96,13 @@ namespace CortexUpdate.Tests
 		}
 
 		/// <summary>Starts the updater with a player that hands on an installer, a script that records its arguments;
-		/// "SHA" stands for the installer's SHA-256 in the player's and the update server's checksums.</summary>
+		/// it takes 3 seconds, longer than a check; "SHA" stands for the installer's SHA-256 in the player's and the update server's checksums.</summary>
 		Updater Update(string arch, string checksum, string remoteChecksum, string remoteChecksum64, out string installed)
 		{
 			string installer = Path.Combine(server.Folder, "setup.sh");
 			installed = installer + ".args";
 			File.Delete(installed);
-			File.WriteAllText(installer, "#!/bin/sh\necho \"$@\" > " + installed + "\n");
+			File.WriteAllText(installer, "#!/bin/sh\nsleep 3\necho \"$@\" > " + installed + "\n");
 			Process.Start("chmod", "+x " + installer).WaitForExit();
 			string sha;
 			using (var stream = File.OpenRead(installer))
