@@ -496,13 +496,13 @@ namespace CortexUpdate
 			var path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 			InvisibleCursorIcon = Path.Combine(path, "invisible.cur");
 			IntPtr iptr = LoadCursorFromFile(InvisibleCursorIcon);
-			bool res = SetSystemCursor(CopyIcon(iptr), OCR_NORMAL);
+			bool res = SetSystemCursor(iptr, OCR_NORMAL);
 			Logger.Info(log, string.Format("HideCursor finished. SetSystemCursor: {0}", res));
 		}
 
 		public void RestoreCursor()
 		{
-			bool res = SetSystemCursor(CopyIcon(LoadCursor(IntPtr.Zero, IDC_APPSTARTING)), OCR_NORMAL);
+			bool res = SetSystemCursor(CopyIcon(LoadCursor(IntPtr.Zero, IDC_ARROW)), OCR_NORMAL);
 			Logger.Info(log, string.Format("RestoreCursor finished. SetSystemCursor: {0}", res));
 		}
 

@@ -56,7 +56,7 @@ namespace CortexUpdate.Tests
 				Assert.True(updater.Process.WaitForExit(20000), "the updater exits");
 				updater.WaitForLog("Updater will exit...");
 				Assert.Contains("Watchdog is disabled, exiting.", updater.Log);
-				updater.WaitFor(() => updater.Desktop.Contains("system cursor 32512 is now cursor 32650"), "the cursor restored");
+				updater.WaitFor(() => updater.Desktop.Contains("system cursor 32512 is now cursor 32512"), "the cursor restored");
 			}
 		}
 
@@ -89,7 +89,7 @@ namespace CortexUpdate.Tests
 				updater.WaitFor(() => updater.Desktop.Contains("hotkey 2 registered"), "the hotkeys");
 				Process.Start("xdotool", "key ctrl+m").WaitForExit();
 				updater.WaitForLog("Hotkey pressed, will try to restore the cursor.");
-				updater.WaitFor(() => updater.Desktop.Contains("system cursor 32512 is now cursor 32650"), "the cursor restored");
+				updater.WaitFor(() => updater.Desktop.Contains("system cursor 32512 is now cursor 32512"), "the cursor restored");
 				Process.Start("xdotool", "key ctrl+t").WaitForExit();
 				updater.WaitForLog("Hotkey pressed, will try to restore the taskbar.");
 				updater.WaitFor(() => updater.Desktop.Contains("shell32: taskbar state 2 always-on-top"), "the taskbar restored");
