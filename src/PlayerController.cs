@@ -75,6 +75,9 @@ namespace CortexUpdate
 		[DllImport("user32.dll", SetLastError = true)]
 		private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, IntPtr pvParam, uint fWinIni);
 
+		[DllImport("user32.dll", SetLastError = true)]
+		private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, ref uint pvParam, uint fWinIni);
+
 		const uint SPI_GETFOREGROUNDLOCKTIMEOUT = 0x00002000;
 		const uint SPI_SETFOREGROUNDLOCKTIMEOUT = 0x00002001;
 		const int SPIF_SENDCHANGE = 0x2;
@@ -145,6 +148,8 @@ namespace CortexUpdate
 
 				var appDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 				reader = new StreamReader(Path.Combine(Path.Combine(appDirectory, PLAYER_PROCESS_DIR), Path.Combine("Player", "flags")));
+				disableWindowFocus = disableWindowAlwaysOnTop = hideWindow = false;
+				windowX = windowY = windowWidth = windowHeight = 0;
 				while ((line = reader.ReadLine()) != null)
 				{
 					string[] parts = line.Split('=');
@@ -587,8 +592,8 @@ namespace CortexUpdate
 					// still not there? try the more brute force strategy
 					if (GetForegroundWindow() != hWnd)
 					{
-						IntPtr ST = new IntPtr(IntPtr.Zero.ToInt32());
-						SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ST, 0);
+						uint ST = 0;
+						SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref ST, 0);
 						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, z, SPIF_SENDCHANGE);
 						LockSetForegroundWindow(2);
 						AllowSetForegroundWindow(UInt32.MaxValue);
@@ -596,7 +601,7 @@ namespace CortexUpdate
 						SetForegroundWindow(hWnd);
 						ShowWindow(hWnd, SW_SHOWNORMAL);
 						SetFocus(hWnd);
-						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ST, SPIF_SENDCHANGE);
+						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, new IntPtr(ST), SPIF_SENDCHANGE);
 					}
 				}
 			}
