@@ -577,9 +577,8 @@ namespace CortexUpdate
 				if (!disableWindowFocus)
 				{
 					IntPtr foregroundWindow = GetForegroundWindow();
-					IntPtr z = new IntPtr(IntPtr.Zero.ToInt32());
-					uint foregroundWindowProcess = GetWindowThreadProcessId(foregroundWindow, z);
-					uint playerProcess = GetWindowThreadProcessId(hWnd, z);
+					uint foregroundWindowProcess = GetWindowThreadProcessId(foregroundWindow, IntPtr.Zero);
+					uint playerProcess = GetWindowThreadProcessId(hWnd, IntPtr.Zero);
 
 					bool foregroundWindowAttachSucceeded = AttachThreadInput(playerProcess, foregroundWindowProcess, true);
 					if (foregroundWindowAttachSucceeded)
@@ -594,7 +593,7 @@ namespace CortexUpdate
 					{
 						uint ST = 0;
 						SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref ST, 0);
-						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, z, SPIF_SENDCHANGE);
+						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, IntPtr.Zero, SPIF_SENDCHANGE);
 						LockSetForegroundWindow(2);
 						AllowSetForegroundWindow(UInt32.MaxValue);
 						BringWindowToTop(hWnd);
