@@ -500,8 +500,8 @@ namespace CortexUpdate
 		{
 			var path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 			InvisibleCursorIcon = Path.Combine(path, "invisible.cur");
-			IntPtr iptr = LoadCursorFromFile(InvisibleCursorIcon);
-			bool res = SetSystemCursor(iptr, OCR_NORMAL);
+			IntPtr invisibleCursor = LoadCursorFromFile(InvisibleCursorIcon);
+			bool res = SetSystemCursor(invisibleCursor, OCR_NORMAL);
 			Logger.Info(log, string.Format("HideCursor finished. SetSystemCursor: {0}", res));
 		}
 
@@ -591,8 +591,8 @@ namespace CortexUpdate
 					// still not there? try the more brute force strategy
 					if (GetForegroundWindow() != hWnd)
 					{
-						uint ST = 0;
-						SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref ST, 0);
+						uint foregroundLockTimeout = 0;
+						SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref foregroundLockTimeout, 0);
 						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, IntPtr.Zero, SPIF_SENDCHANGE);
 						LockSetForegroundWindow(2);
 						AllowSetForegroundWindow(UInt32.MaxValue);
@@ -600,7 +600,7 @@ namespace CortexUpdate
 						SetForegroundWindow(hWnd);
 						ShowWindow(hWnd, SW_SHOWNORMAL);
 						SetFocus(hWnd);
-						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, new IntPtr(ST), SPIF_SENDCHANGE);
+						SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, new IntPtr(foregroundLockTimeout), SPIF_SENDCHANGE);
 					}
 				}
 			}
