@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CortexUpdate.Tests
 {
-	/// <summary>Jobs 1-3 and 7-9: start, settings, disabling the watchdog, the player's window, cursor, taskbar and hotkeys.</summary>
+	/// <summary>Start, settings, disabling the watchdog, the player's window, cursor, taskbar and hotkeys.</summary>
 	public class DesktopTests
 	{
 		[Fact]

@@ -30,7 +30,7 @@ namespace CortexUpdate.Tests
 		}
 	}
 
-	/// <summary>Jobs 4-6: respawn the player, its health check, and the update it hands on.</summary>
+	/// <summary>Respawn the player, its health check, and the update it hands on.</summary>
 	public class PlayerTests : IClassFixture<UpdateServer>
 	{
 		readonly UpdateServer server;
