@@ -519,7 +519,6 @@ namespace CortexUpdate
 		const uint OCR_NORMAL = 32512;
 		const uint OCR_WAIT = 32514; // busy cursor
 		const uint IDC_ARROW = 32512; // arrow cursor
-		const uint IDC_APPSTARTING = 32650; // marching ants cursor
 
 		private void FocusPlayer()
 		{
